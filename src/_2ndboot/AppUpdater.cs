@@ -802,7 +802,7 @@ namespace _2ndboot
 			}
 		}
 
-		static String getCommandLineArgs()
+		internal static String getCommandLineArgs()
 		{
 			String extime = Environment.CommandLine.Trim();
 			if (extime[0] == '"')

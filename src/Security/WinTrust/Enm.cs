@@ -1,6 +1,6 @@
 using SytaZo.VellaRa.RmFileCreator.Common.Utils;
 
-namespace Security.WinTrust {
+namespace SytaZo.VellaRa.Rm.Common.Security.WinTrust {
 	/// <summary>
 	/// Values of these enums are passed to WinVerifyTrust in WINTRUST_DATA and must keep their
 	/// Win32 numbers.
@@ -42,7 +42,7 @@ namespace Security.WinTrust {
 		Execute = 0,
 		Install = 1
 	}
-} //namespace Security.WinTrust
+} //namespace SytaZo.VellaRa.Rm.Common.Security.WinTrust
 
 
 namespace SytaZo.VellaRa.RmFileCreator.Common.Utils {
