@@ -558,8 +558,8 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
                         StringBuilder username = new StringBuilder(usernameLen);
 
                         // The packing copy of the password is wiped before the pointer is reused
-                        // for the unpacked password.
-                        Marshal.ZeroFreeCoTaskMemUnicode(ptrSecret);
+                        // for the unpacked password; without a known credential there is none.
+                        if (ptrSecret != IntPtr.Zero) Marshal.ZeroFreeCoTaskMemUnicode(ptrSecret);
 
                         // Room for 1024 UTF-16 characters; passwordLen is passed by reference and
                         // returns the count written.
@@ -574,9 +574,9 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
                             return null;
                         }
 
-                        // passwordLen as returned may include the terminating null, which would
-                        // then end up in the secret.
-                        string secret = Marshal.PtrToStringUni(ptrSecret, passwordLen);
+                        // passwordLen as returned includes the terminating null, so the secret
+                        // is read up to it.
+                        string secret = Marshal.PtrToStringUni(ptrSecret);
 
                         return new NetworkCredential(username.ToString(), secret);
 
