@@ -469,6 +469,9 @@ namespace _2ndboot
 							wc.DownloadFileCompleted += downloadFileCompletedHandler;
 
 							downloadFinished.Reset();
+							// The dialogs may leave a WinForms context on this thread, which pumps no messages
+							// while it waits below; the download events then go to the thread pool.
+							SynchronizationContext.SetSynchronizationContext(null);
 							wc.DownloadFileAsync(new Uri(url), setupFileName);
 
 							for (int downloadretrycount = 0; true; )
