@@ -5,7 +5,7 @@
 # and the viewer's installer stand-in on 127.0.0.1:8765 while the program runs.
 here=$(cd "$(dirname "$0")" && pwd)
 run=${RUN_DIR:-$here/.run}
-export TEMP=$run/temp LOCALAPPDATA=$run/localappdata MONO_IOMAP=all
+export TEMP=$run/temp LOCALAPPDATA=$run/localappdata MONO_IOMAP=all MONO_WINFORMS_XIM_STYLE=disabled
 export LD_LIBRARY_PATH=$here/stubs${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} LD_PRELOAD="libkernel32.so libpangolock.so"
 mkdir -p "$TEMP/DRM1stboot" "$LOCALAPPDATA" "$run/server"
 cp "$here"/stubs/server/latest.json "$run/server/"

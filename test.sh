@@ -8,7 +8,7 @@ make -s -C "$here/stubs"
 dotnet build -nologo -v q "$here/stubs/viewer/viewer.csproj"
 dotnet build -nologo -v q "$here/tests/2ndboot.Tests.csproj"
 run=$(mktemp -d)
-export TEMP=$run/temp LOCALAPPDATA=$run/localappdata XDG_DATA_HOME=$run/data MONO_IOMAP=all
+export TEMP=$run/temp LOCALAPPDATA=$run/localappdata XDG_DATA_HOME=$run/data MONO_IOMAP=all MONO_WINFORMS_XIM_STYLE=disabled
 export LD_LIBRARY_PATH=$here/stubs${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH} LD_PRELOAD="libkernel32.so libpangolock.so"
 mkdir -p "$TEMP/DRM1stboot" "$LOCALAPPDATA"
 # no terminal and no input: the credential prompt stand-in then reads only what a test gives it
