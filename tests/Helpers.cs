@@ -185,9 +185,10 @@ namespace _2ndboot.Tests
             }));
         }
 
-        public static bool DialogShown(string name)
+        /// <summary>Remembers the connection approval, as a ticked "remember" would.</summary>
+        public static void Approve()
         {
-            return Application.OpenForms.Cast<Form>().Any(f => f.Name == name);
+            File.WriteAllText(Path.Combine(WorkDir, ".updater"), "{\"approved\": 1}");
         }
     }
 }

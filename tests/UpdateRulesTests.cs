@@ -6,11 +6,6 @@ namespace _2ndboot.Tests
 {
     public class UpdateRulesTests
     {
-        static void Approve()
-        {
-            File.WriteAllText(Path.Combine(Env.WorkDir, ".updater"), "{\"approved\": 1}");
-        }
-
         [Theory]
         [InlineData(5, false)]
         [InlineData(10, false)]
@@ -20,7 +15,7 @@ namespace _2ndboot.Tests
             using (var server = Env.UpdateServer(revision))
             {
                 Env.Reset(server, viewerInstalled: true);
-                Approve();
+                Env.Approve();
                 var updater = Env.Update(downloads ? () => Env.Click("LicensingDialog", "btnYes") : (Action)null);
                 Assert.False(updater.UpdateErrorInfo.HasError);
                 Assert.Equal(downloads ? 2 : 1, server.Hits);
@@ -33,7 +28,7 @@ namespace _2ndboot.Tests
             using (var server = Env.UpdateServer(0))
             {
                 Env.Reset(server);
-                Approve();
+                Env.Approve();
                 Assert.Equal("RMDWL_MSGID_E8003", Env.Update().UpdateErrorInfo.MessageKey);
             }
         }
@@ -46,7 +41,7 @@ namespace _2ndboot.Tests
             using (var server = Env.UpdateServer())
             {
                 Env.Reset(server, viewerInstalled: true);
-                Approve();
+                Env.Approve();
                 File.WriteAllText(Path.Combine(Env.WorkDir, ".lastcheck"),
                     "{\"last-checked\": \"" + DateTime.Now.AddHours(-hoursAgo).ToString("s") + "\"}");
                 Assert.False(Env.Update().UpdateErrorInfo.HasError);

@@ -11,11 +11,6 @@ namespace _2ndboot.Tests
     {
         static string LastCheck { get { return Path.Combine(Env.WorkDir, ".lastcheck"); } }
 
-        static void Approve()
-        {
-            File.WriteAllText(Path.Combine(Env.WorkDir, ".updater"), "{\"approved\": 1}");
-        }
-
         [Fact] // job 1
         public void MainRunsTheViewerWithTheSameArgumentsAndReturnsItsExitCode()
         {
@@ -137,7 +132,7 @@ namespace _2ndboot.Tests
             using (var server = Env.UpdateServer())
             {
                 Env.Reset(server);
-                Approve();
+                Env.Approve();
                 var updater = Env.Update(() => Env.Click("LicensingDialog", "btnNo"));
                 Assert.True(updater.UpdateErrorInfo.HasError);
                 Assert.Equal("", updater.UpdateErrorInfo.MessageKey);
@@ -153,7 +148,7 @@ namespace _2ndboot.Tests
             using (var server = Env.UpdateServer())
             {
                 Env.Reset(server);
-                Approve();
+                Env.Approve();
                 var updater = new AppUpdater();
                 Assert.True(updater.ShouldWaitInstallation);
                 var form = new Form1(new string[0], updater);
@@ -221,7 +216,7 @@ namespace _2ndboot.Tests
                 down = server.Url;
             }
             Env.Reset(null, versionJson: "{\"update-url\": \"" + down + "latest.json\", \"revision\": 10}");
-            Approve();
+            Env.Approve();
             var failed = Env.Update();
             Assert.Equal("RMDWL_MSGID_E8001", failed.UpdateErrorInfo.MessageKey);
             string text = Program.GetErrorMessage(failed.UpdateErrorInfo);
