@@ -28,7 +28,10 @@ namespace _2ndboot.Tests
             }
         }
 
-        /// <summary>A cabinet made by gcab of three files, all dated Stamp.</summary>
+        /// <summary>
+        /// A cabinet made by gcab of three files, all dated Stamp. gcab stores the UTC time where a
+        /// cabinet holds local time, so the files get Stamp as UTC.
+        /// </summary>
         static string MakeCabinet(bool compress)
         {
             string dir = NewFolder();
@@ -36,7 +39,7 @@ namespace _2ndboot.Tests
             {
                 string file = Path.Combine(dir, "file" + i + ".txt");
                 File.WriteAllText(file, new string((char)('a' + i), 20000 * (i + 1)));
-                File.SetLastWriteTime(file, Stamp);
+                File.SetLastWriteTimeUtc(file, Stamp);
             }
             Run("gcab", (compress ? "-z " : "") + "-c files.cab file0.txt file1.txt file2.txt", dir);
             return Path.Combine(dir, "files.cab");

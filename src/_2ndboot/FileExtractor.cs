@@ -94,10 +94,13 @@ namespace _2ndboot
                 ERF erf = new ERF();
                 // All I/O and memory requests from FDI come back through the instance methods
                 // below. Each file handle FDI holds is a GCHandle to a Finfo, turned into an
-                // IntPtr.
-                IntPtr hfdi = FDICreate(new PFNALLOC(alloc), new PFNFREE(free), new PFNOPEN(open), new PFNREAD(read), new PFNWRITE(write), new PFNCLOSE(close), new PFNSEEK(seek), cpuUNKNOWN, out erf);
+                // IntPtr. FDI keeps the callbacks until FDIDestroy, so they are held reachable
+                // until then.
+                Delegate[] callbacks = { new PFNALLOC(alloc), new PFNFREE(free), new PFNOPEN(open), new PFNREAD(read), new PFNWRITE(write), new PFNCLOSE(close), new PFNSEEK(seek) };
+                IntPtr hfdi = FDICreate((PFNALLOC)callbacks[0], (PFNFREE)callbacks[1], (PFNOPEN)callbacks[2], (PFNREAD)callbacks[3], (PFNWRITE)callbacks[4], (PFNCLOSE)callbacks[5], (PFNSEEK)callbacks[6], cpuUNKNOWN, out erf);
                 bool flag = FDICopy(hfdi, DummyCabinetFileName, DummyCabinetDir, 0, new PFNFDINOTIFY(notify), IntPtr.Zero, IntPtr.Zero);
                 FDIDestroy(hfdi);
+                GC.KeepAlive(callbacks);
 
                 if (flag)
                 {
@@ -155,7 +158,8 @@ namespace _2ndboot
                         return new IntPtr(-1);
                     }
                 case FDINOTIFICATIONTYPE.CLOSE_FILE_INFO:
-                    Finfo fi1 = (Finfo)GCHandle.FromIntPtr(pfdin.hf).Target;
+                    GCHandle h1 = GCHandle.FromIntPtr(pfdin.hf);
+                    Finfo fi1 = (Finfo)h1.Target;
                     // The stream is closed before the timestamps are set, so that no later write
                     // can bump LastWriteTime. Attributes come last, because a read-only attribute
                     // could block the timestamp updates.
@@ -165,13 +169,15 @@ namespace _2ndboot
                     {
                         // Casting the low part through uint prevents sign extension. For example,
                         // a low part of 0x80000000 adds 2147483648 instead of subtracting it.
-                        DateTime t = DateTime.FromFileTime(((long)ft.dwHighDateTime << 32) + (uint)ft.dwLowDateTime);
+                        // The DOS date and time are local time, so the value is taken as it is.
+                        DateTime t = DateTime.SpecifyKind(DateTime.FromFileTimeUtc(((long)ft.dwHighDateTime << 32) + (uint)ft.dwLowDateTime), DateTimeKind.Local);
                         fi1.Info.LastWriteTime = t;
                         fi1.Info.CreationTime = t;
-                        fi1.Info.Attributes = (FileAttributes)pfdin.attribs;
+                        fi1.Info.Attributes = (FileAttributes)(pfdin.attribs & ~_A_NAME_IS_UTF);
                     }
-                    // The GCHandle allocated in COPY_FILE is not freed on this path. Returning 1
-                    // tells FDI the file was handled.
+                    // The GCHandle allocated in COPY_FILE is freed here. Returning 1 tells FDI the
+                    // file was handled.
+                    h1.Free();
                     fi1.Dispose();
                     return new IntPtr(1);
                 case FDINOTIFICATIONTYPE.ENUMERATE:
