@@ -17,14 +17,18 @@ using Xunit;
 namespace _2ndboot.Tests
 {
     /// <summary>
-    /// A loopback HTTP server on a free port: path -> (status, body); counts the requests.
+    /// A loopback HTTP server on a free port: path -> (status, body), or once a status with no
+    /// body; counts the requests.
     /// </summary>
     sealed class Server : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
         public readonly Dictionary<string, Tuple<int, byte[]>> Files = new Dictionary<string, Tuple<int, byte[]>>();
+        public readonly Dictionary<string, int> Once = new Dictionary<string, int>();
         public int Hits;
         public readonly string Url;
+        /// <summary>While this is the requested path, the answer stops after half its body.</summary>
+        public volatile string Stalled;
 
         public Server()
         {
@@ -52,7 +56,13 @@ namespace _2ndboot.Tests
                     var context = listener.GetContext();
                     Interlocked.Increment(ref Hits);
                     Tuple<int, byte[]> file;
-                    if (!Files.TryGetValue(context.Request.Url.AbsolutePath, out file) && !Files.TryGetValue("*", out file))
+                    string path = context.Request.Url.AbsolutePath;
+                    int once;
+                    if (Once.TryGetValue(path, out once) && Once.Remove(path))
+                    {
+                        file = Tuple.Create(once, new byte[0]);
+                    }
+                    else if (!Files.TryGetValue(path, out file) && !Files.TryGetValue("*", out file))
                     {
                         file = Tuple.Create(404, new byte[0]);
                     }
@@ -62,7 +72,13 @@ namespace _2ndboot.Tests
                         context.Response.AddHeader("Proxy-Authenticate", "Basic realm=\"test\"");
                     }
                     context.Response.ContentLength64 = file.Item2.Length;
-                    context.Response.OutputStream.Write(file.Item2, 0, file.Item2.Length);
+                    int sent = Stalled == path ? file.Item2.Length / 2 : file.Item2.Length;
+                    context.Response.OutputStream.Write(file.Item2, 0, sent);
+                    while (Stalled == path)
+                    {
+                        Thread.Sleep(50);
+                    }
+                    context.Response.OutputStream.Write(file.Item2, sent, file.Item2.Length - sent);
                     context.Response.Close();
                 }
             }

@@ -69,6 +69,23 @@ namespace _2ndboot.Tests
             }
         }
 
+        [Fact] // job 7, in the update
+        public void ADownloadRefusedByTheProxyIsRetriedWithTheStoredCredential()
+        {
+            FreshStore();
+            using (var server = Env.UpdateServer())
+            {
+                Env.Reset(server);
+                Env.Approve();
+                CredentialManager.WriteCredential(Target(server.Url), new NetworkCredential("alice", "s3cret"), "Proxy Credential");
+                server.Once["/setup.exe"] = 407;
+                var updater = Env.Update(() => Env.Click("LicensingDialog", "btnYes"));
+                Assert.False(updater.UpdateErrorInfo.HasError);
+                Assert.True(updater.ViewerExeFile.Exists);
+                Assert.Equal(4, server.Hits);
+            }
+        }
+
         [Theory]
         [InlineData("y", true)]
         [InlineData("n", false)]

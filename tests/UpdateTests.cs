@@ -96,6 +96,47 @@ namespace _2ndboot.Tests
             }
         }
 
+        [Fact] // job 3, while the viewer runs
+        public void TheSetupWaitsUntilNoViewerRuns()
+        {
+            using (var server = Env.UpdateServer())
+            {
+                Env.Reset(server);
+                Env.Approve();
+                string viewer = Path.Combine(Env.CurrentDir, "DocViewer.exe");
+                // A running viewer holds a shared lock on .viewer, as ExecuteAndWaitViewerProgram does.
+                using (var running = FileLock.Lock(File.Open(Path.Combine(Env.WorkDir, ".viewer"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite), false, 0, 1, false))
+                {
+                    Env.Update(() =>
+                    {
+                        Env.Click("LicensingDialog", "btnYes");
+                        Thread.Sleep(2000);
+                        Assert.False(File.Exists(viewer));
+                        running.Unlock();
+                    });
+                }
+                Assert.True(File.Exists(viewer));
+            }
+        }
+
+        [Fact] // job 3, a stalled download
+        public void AStalledDownloadIsCancelledAndReported()
+        {
+            using (var server = Env.UpdateServer())
+            {
+                Env.Reset(server);
+                Env.Approve();
+                server.Stalled = "/setup.exe";
+                var updater = Env.Update(() => Env.Click("LicensingDialog", "btnYes"));
+                Assert.Equal(JsonLocalization.GetText("DownloadError"), updater.UpdateErrorInfo.MessageParams[0]);
+                // A download left running would go on once the server does.
+                string message = updater.Message;
+                server.Stalled = null;
+                Thread.Sleep(1000);
+                Assert.Equal(message, updater.Message);
+            }
+        }
+
         [Fact] // job 4
         public void RememberedApprovalIsNotAskedAgain()
         {
@@ -154,30 +195,24 @@ namespace _2ndboot.Tests
                 var form = new Form1(new string[0], updater);
                 var bar = (ProgressBar)form.Controls.Find("progressBar1", true)[0];
                 bool hidden = false, installingShown = false;
+                // Subscribed after the window, so the window has taken each step when this runs;
+                // Hide is clicked while the setup is about to run.
+                updater.UpdateProgress += (s, e) =>
+                {
+                    if (e.Status == InstallationStatus.InstallingSetupFile && !installingShown)
+                    {
+                        form.Invoke((MethodInvoker)(() =>
+                        {
+                            installingShown = form.Controls.Find("label1", true)[0].Text == JsonLocalization.GetText("installing");
+                            ((Button)form.Controls.Find("button1", true)[0]).PerformClick();
+                            hidden = !form.Visible;
+                        }));
+                    }
+                };
                 var driver = new Thread(() =>
                 {
-                    Form progress = Env.WaitForm("Form1");
+                    Env.WaitForm("Form1");
                     Env.Click("LicensingDialog", "btnYes");
-                    Env.Wait(() =>
-                    {
-                        try
-                        {
-                            progress.Invoke((MethodInvoker)(() =>
-                            {
-                                if (form.Controls.Find("label1", true)[0].Text == JsonLocalization.GetText("installing") && !installingShown)
-                                {
-                                    installingShown = true;
-                                    ((Button)form.Controls.Find("button1", true)[0]).PerformClick();
-                                    hidden = !progress.Visible;
-                                }
-                            }));
-                        }
-                        catch (Exception)
-                        {
-                            // closed
-                        }
-                        return installingShown || form.IsDisposed;
-                    });
                 });
                 Mutex mtx = updater.LaunchUpdaterOnBackground();
                 try

@@ -478,8 +478,8 @@ namespace _2ndboot
 							{
 								long current = prevDownloadSize;
 
-								downloadFinished.WaitOne(1000);
-								if (isDownloadFinished.WaitOne(0))
+								// 再試行を受け入れた完了でも待機を終え、外側のループで再試行する
+								if (downloadFinished.WaitOne(1000) || isDownloadFinished.WaitOne(0))
 								{
 									break;
 								}
@@ -490,6 +490,9 @@ namespace _2ndboot
 									if (downloadretrycount >= 30)
 									{
 										HBLog.Trace(LogLevel.SFCM_DBG_LVERROR, "setupFile download Error.");
+										// ダウンロードを取り消し、その完了通知を待ってからイベントを閉じる
+										wc.CancelAsync();
+										downloadFinished.WaitOne();
 										UpdateErrorInfo = new UpdateErrorInformation
 										{
 											HasError = true,
@@ -544,7 +547,8 @@ namespace _2ndboot
 						WinTrust.VerifyEmbeddedSignature(setupFileName);
 					}
 
-					using (this.acquireLock(".viewer", false))
+					// 実行中のビューワー（共有ロック）がすべて終了するまで待つ
+					using (this.acquireLock(".viewer", true))
 					{
 						updateStatus(InstallationStatus.InstallingSetupFile, JsonLocalization.GetText("installing"), 99);
 						// マルチユーザー対応のためサイレント化する
