@@ -485,6 +485,7 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
             // declare local variable
             IntPtr inBuffer = IntPtr.Zero;
             IntPtr outBuffer = IntPtr.Zero;
+            int outBufferSize = 0;
             IntPtr ptrSecret = IntPtr.Zero;
 
             try
@@ -528,7 +529,6 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
                 };
 
                 uint result;
-                int outBufferSize;
 
                 // call the prompt for credentials UI
                 result = CredUIPromptForWindowsCredentials(ref credUIInfo,
@@ -599,6 +599,13 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
                 if (inBuffer != IntPtr.Zero)
                 {
                     Marshal.ZeroFreeCoTaskMemAnsi(inBuffer);
+                }
+
+                // The dialog's packed output holds the typed password in plain text as well.
+                if (outBuffer != IntPtr.Zero)
+                {
+                    zeroClear(outBuffer, outBufferSize);
+                    Marshal.FreeCoTaskMem(outBuffer);
                 }
             }
         }
