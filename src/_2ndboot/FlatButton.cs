@@ -80,11 +80,12 @@ namespace _2ndboot
 
             // ボタン背景の色によって表示する文字色を変える
             Color textColor = m_IsBlueMode ? this.m_TextColorWhite : this.m_TextColorBlue;
-            // A new brush is created on every call, and the previous one is left to the garbage
-            // collector.
+            // A new brush is created on every call, and the previous one is disposed.
+            if (this.m_TextBrush != null) this.m_TextBrush.Dispose();
             this.m_TextBrush = new SolidBrush(textColor);
 
             // 地色:白で描画する場合は枠線を描画する
+            if (!this.m_IsBlueMode && this.m_BorderPen != null) this.m_BorderPen.Dispose();
             if (!this.m_IsBlueMode) this.m_BorderPen = new Pen(this.m_BorderColorBlue, 2.0F);
 
             // Focus:true　のとき
@@ -96,6 +97,7 @@ namespace _2ndboot
                 float[] dashPattern = new float[2] { 2, 2 };   //1つ目の2　= 表示する分,　2つ目の2 = 表示しない分
                 // This pen exists only after the button has been focused once. OnPaint uses it
                 // only while m_IsFocus is set.
+                if (this.m_FocusBorderPen != null) this.m_FocusBorderPen.Dispose();
                 this.m_FocusBorderPen = new Pen(color);
                 this.m_FocusBorderPen.DashPattern = dashPattern;
             }
@@ -260,6 +262,13 @@ namespace _2ndboot
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                if (m_TextBrush != null) m_TextBrush.Dispose();
+                if (m_BorderPen != null) m_BorderPen.Dispose();
+                if (m_FocusBorderPen != null) m_FocusBorderPen.Dispose();
+                m_StringFormat.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -36,8 +36,8 @@ namespace _2ndboot
             var area = Screen.PrimaryScreen.WorkingArea;
             // Places the window in the bottom-right corner of the primary screen's working area, 4
             // pixels from each edge.
-            this.Left = area.Width - this.Width - 4;
-            this.Top = area.Height - this.Height - 4;
+            this.Left = area.Right - this.Width - 4;
+            this.Top = area.Bottom - this.Height - 4;
             base.OnShown(e);
         }
 
