@@ -199,7 +199,7 @@ namespace _2ndboot.Tests
                 // Hide is clicked while the setup is about to run.
                 updater.UpdateProgress += (s, e) =>
                 {
-                    if (e.Status == InstallationStatus.InstallingSetupFile && !installingShown)
+                    if (e.Status == InstallationStatus.InstallingSetupFile)
                     {
                         form.Invoke((MethodInvoker)(() =>
                         {

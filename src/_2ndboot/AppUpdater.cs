@@ -479,7 +479,7 @@ namespace _2ndboot
 								long current = prevDownloadSize;
 
 								// 再試行を受け入れた完了でも待機を終え、外側のループで再試行する
-								if (downloadFinished.WaitOne(1000) || isDownloadFinished.WaitOne(0))
+								if (downloadFinished.WaitOne(1000))
 								{
 									break;
 								}

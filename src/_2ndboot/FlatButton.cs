@@ -85,8 +85,11 @@ namespace _2ndboot
             this.m_TextBrush = new SolidBrush(textColor);
 
             // 地色:白で描画する場合は枠線を描画する
-            if (!this.m_IsBlueMode && this.m_BorderPen != null) this.m_BorderPen.Dispose();
-            if (!this.m_IsBlueMode) this.m_BorderPen = new Pen(this.m_BorderColorBlue, 2.0F);
+            if (!this.m_IsBlueMode)
+            {
+                if (this.m_BorderPen != null) this.m_BorderPen.Dispose();
+                this.m_BorderPen = new Pen(this.m_BorderColorBlue, 2.0F);
+            }
 
             // Focus:true　のとき
             if (this.m_IsFocus)
