@@ -83,6 +83,7 @@ namespace _2ndboot.Tests
                 Assert.False(updater.UpdateErrorInfo.HasError);
                 Assert.True(updater.ViewerExeFile.Exists);
                 Assert.Equal(4, server.Hits);
+                Assert.Empty(Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("TEMP"), "DRM1stboot")));
             }
         }
 

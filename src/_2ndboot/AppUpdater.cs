@@ -415,7 +415,8 @@ namespace _2ndboot
 							// 適当なファイル名を取得する。
 							// やっとく必要がある。ファイル名を持ってないと
 							// WebClient#DownloadFileAsync() がパスのNormalizeを引け起こす。
-							setupFileName = Path.Combine(Environment.ExpandEnvironmentVariables(@"%TEMP%\DRM1stboot\"), Guid.NewGuid().ToString("N") + ".exe");
+							// 再試行でも同じファイルに保存し、最後に一度で削除する。
+							setupFileName = setupFileName ?? Path.Combine(Environment.ExpandEnvironmentVariables(@"%TEMP%\DRM1stboot\"), Guid.NewGuid().ToString("N") + ".exe");
 							using (File.Create(setupFileName)) { }
 
 							updateStatus(InstallationStatus.DownloadingPackage, String.Format(JsonLocalization.GetText("downloading")), 90);
