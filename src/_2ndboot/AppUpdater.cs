@@ -543,7 +543,7 @@ namespace _2ndboot
 						percentageBegin = percentageEnd;
 						percentageEnd = 95;
 						this.Message = JsonLocalization.GetText("integrity");
-						progress(0);
+						progress(percentageBegin);
 
 						WinTrust.VerifyEmbeddedSignature(setupFileName);
 					}
