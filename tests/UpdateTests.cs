@@ -192,8 +192,8 @@ namespace _2ndboot.Tests
                 Env.Approve();
                 var updater = new AppUpdater();
                 Assert.True(updater.ShouldWaitInstallation);
-                var form = new Form1(new string[0], updater);
-                var bar = (ProgressBar)form.Controls.Find("progressBar1", true)[0];
+                var form = new ProgressForm(new string[0], updater);
+                var bar = (ProgressBar)form.Controls.Find("progressBar", true)[0];
                 bool hidden = false, installingShown = false;
                 // Subscribed after the window, so the window has taken each step when this runs;
                 // Hide is clicked while the setup is about to run.
@@ -203,15 +203,15 @@ namespace _2ndboot.Tests
                     {
                         form.Invoke((MethodInvoker)(() =>
                         {
-                            installingShown = form.Controls.Find("label1", true)[0].Text == JsonLocalization.GetText("installing");
-                            ((Button)form.Controls.Find("button1", true)[0]).PerformClick();
+                            installingShown = form.Controls.Find("lblMessage", true)[0].Text == JsonLocalization.GetText("installing");
+                            ((Button)form.Controls.Find("btnHide", true)[0]).PerformClick();
                             hidden = !form.Visible;
                         }));
                     }
                 };
                 var driver = new Thread(() =>
                 {
-                    Env.WaitForm("Form1");
+                    Env.WaitForm("ProgressForm");
                     Env.Click("LicensingDialog", "btnYes");
                 });
                 Mutex mtx = updater.LaunchUpdaterOnBackground();

@@ -38,7 +38,7 @@ namespace _2ndboot
                     // Without the mutex another updater does the work and fires no event here.
                     if (mtx != null)
                     {
-                        Application.Run(new Form1(args, updater));
+                        Application.Run(new ProgressForm(args, updater));
                     }
                     updater.WaitForInstallationFinished();
                 }

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 namespace _2ndboot
 {
-    partial class Form1
+    partial class ProgressForm
     {
         /// <summary>
         /// 必要なデザイナー変数です。
@@ -31,38 +31,38 @@ namespace _2ndboot
         /// </summary>
         private void InitializeComponent()
         {
-            this.label1 = new System.Windows.Forms.Label();
-            this.progressBar1 = new System.Windows.Forms.ProgressBar();
-            this.button1 = new _2ndboot.FlatButton();
+            this.lblMessage = new System.Windows.Forms.Label();
+            this.progressBar = new System.Windows.Forms.ProgressBar();
+            this.btnHide = new _2ndboot.FlatButton();
             this.SuspendLayout();
             // 
-            // label1
+            // lblMessage
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(16, 9);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(0, 22);
-            this.label1.TabIndex = 0;
+            this.lblMessage.AutoSize = true;
+            this.lblMessage.Location = new System.Drawing.Point(16, 9);
+            this.lblMessage.Name = "lblMessage";
+            this.lblMessage.Size = new System.Drawing.Size(0, 22);
+            this.lblMessage.TabIndex = 0;
             // 
-            // progressBar1
+            // progressBar
             // 
-            this.progressBar1.Location = new System.Drawing.Point(13, 40);
-            this.progressBar1.Name = "progressBar1";
-            this.progressBar1.Size = new System.Drawing.Size(357, 12);
-            this.progressBar1.TabIndex = 1;
+            this.progressBar.Location = new System.Drawing.Point(13, 40);
+            this.progressBar.Name = "progressBar";
+            this.progressBar.Size = new System.Drawing.Size(357, 12);
+            this.progressBar.TabIndex = 1;
             // 
-            // button1
+            // btnHide
             // 
-            this.button1.BlueMode = false;
-            this.button1.Location = new System.Drawing.Point(377, 31);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(90, 30);
-            this.button1.TabIndex = 2;
-            this.button1.Text = "&Hide";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.btnHide.BlueMode = false;
+            this.btnHide.Location = new System.Drawing.Point(377, 31);
+            this.btnHide.Name = "btnHide";
+            this.btnHide.Size = new System.Drawing.Size(90, 30);
+            this.btnHide.TabIndex = 2;
+            this.btnHide.Text = "&Hide";
+            this.btnHide.UseVisualStyleBackColor = true;
+            this.btnHide.Click += new System.EventHandler(this.btnHide_Click);
             // 
-            // Form1
+            // ProgressForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(10F, 22F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -70,13 +70,13 @@ namespace _2ndboot
             this.BackColor = System.Drawing.SystemColors.ControlLightLight;
             this.ClientSize = new System.Drawing.Size(474, 69);
             this.ControlBox = false;
-            this.Controls.Add(this.button1);
-            this.Controls.Add(this.progressBar1);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.btnHide);
+            this.Controls.Add(this.progressBar);
+            this.Controls.Add(this.lblMessage);
             this.Font = new System.Drawing.Font("Meiryo UI", 8.25F);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedToolWindow;
             this.MaximizeBox = false;
-            this.Name = "Form1";
+            this.Name = "ProgressForm";
             this.ShowIcon = false;
             this.ShowInTaskbar = false;
             this.TopMost = true;
@@ -86,8 +86,8 @@ namespace _2ndboot
 
         #endregion
 
-        private Label label1;
-        private ProgressBar progressBar1;
-        private FlatButton button1;
+        private Label lblMessage;
+        private ProgressBar progressBar;
+        private FlatButton btnHide;
     }
 }

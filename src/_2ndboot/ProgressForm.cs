@@ -3,21 +3,21 @@ using System.Windows.Forms;
 
 namespace _2ndboot
 {
-    public partial class Form1 : Form
+    public partial class ProgressForm : Form
     {
         /// <summary>
         /// Shows update progress in a small top-most window that does not take focus.
         /// </summary>
         private AppUpdater updater;
 
-        public Form1(string[] args, AppUpdater updater)
+        public ProgressForm(string[] args, AppUpdater updater)
         {
             InitializeComponent();
 
             this.updater = updater;
             updater.UpdateProgress += new EventHandler<AppUpdaterProgressEventArgs>(updater_UpdateProgress);
             updater.Finished += new EventHandler(updater_Finished);
-            button1.Text = JsonLocalization.GetText("btn-hide");
+            btnHide.Text = JsonLocalization.GetText("btn-hide");
         }
 
         protected override void OnLoad(EventArgs e)
@@ -74,17 +74,17 @@ namespace _2ndboot
             // the controls are updated.
             this.Invoke((MethodInvoker)(() =>
             {
-                label1.Text = e.Message;
+                lblMessage.Text = e.Message;
                 // A progress value of 0 or less updates only the message, and the bar keeps its
                 // last value.
                 if (e.Progress > 0)
                 {
-                    progressBar1.Value = e.Progress;
+                    progressBar.Value = e.Progress;
                 }
             }));
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void btnHide_Click(object sender, EventArgs e)
         {
             // Only hides the window. The update continues, and Finished still closes the form.
             this.Visible = false;
