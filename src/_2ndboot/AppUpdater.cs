@@ -195,9 +195,9 @@ namespace _2ndboot
 		private Boolean ConnectionConfirm(Boolean isFirstConfirm, FileStream fs, string msgKey, string url)
 		{
 			fs.Position = 0;
-			object version = JsonParser.Parse(fs);
+			object approval = JsonParser.Parse(fs);
 
-			int approved = JsonParser.JsonWalk<Int32>(version, "approved", 0);
+			int approved = JsonParser.JsonWalk<Int32>(approval, "approved", 0);
 
 			if (approved == 1)
 			{
@@ -710,10 +710,10 @@ namespace _2ndboot
                     else if (copied2ndbootNetVer.CompareTo(currentNetVer) > 0)
 					{
 						// Download
-						String downloaderExeName = Path.Combine(Path.GetDirectoryName(AppUpdater.ExeName), NEWER_DOWNLOADER_DIRNAME);
-						Directory.CreateDirectory(downloaderExeName);
+						String newerDir = Path.Combine(Path.GetDirectoryName(AppUpdater.ExeName), NEWER_DOWNLOADER_DIRNAME);
+						Directory.CreateDirectory(newerDir);
 
-						copyDownloaderFiles(AppUpdater.WorkDir, downloaderExeName);
+						copyDownloaderFiles(AppUpdater.WorkDir, newerDir);
 						return false;
 					}
 				}
@@ -739,13 +739,12 @@ namespace _2ndboot
 		private const String NEWER_DOWNLOADER_DIRNAME = "__newer";
 
 
-		delegate void MyAction();
 		/// <summary>
 		/// 失敗してもリトライし続けるいやらしいメソッド
 		/// </summary>
 		/// <param name="action"></param>
 		/// <param name="count"></param>
-		static Boolean tryMultipleTimes(MyAction action, int count = 10)
+		static Boolean tryMultipleTimes(Action action, int count = 10)
 		{
 			Exception lastException = null;
 
@@ -812,17 +811,17 @@ namespace _2ndboot
 
 		internal static String getCommandLineArgs()
 		{
-			String extime = Environment.CommandLine.Trim();
-			if (extime[0] == '"')
+			String commandLine = Environment.CommandLine.Trim();
+			if (commandLine[0] == '"')
 			{		// Skip prog path. quoted.
-				return extime.Substring(extime.IndexOf('"', 1) + 1).TrimStart();
+				return commandLine.Substring(commandLine.IndexOf('"', 1) + 1).TrimStart();
 			}
-			int firstspace = extime.IndexOfAny(new[] { ' ', '\t' });    // Skip prog path.
+			int firstspace = commandLine.IndexOfAny(new[] { ' ', '\t' });    // Skip prog path.
 			if (firstspace >= 0)
 			{
-				return extime.Substring(firstspace).TrimStart();
+				return commandLine.Substring(firstspace).TrimStart();
 			}
-			return extime;
+			return commandLine;
 		}
 
 
