@@ -271,7 +271,7 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
 
         #region Read/Write for CredentialManager.cs
 
-        private static byte[] iv =
+        private static byte[] entropy =
             System.Text.Encoding.UTF8.GetBytes("ENTROPY_PLACEHOLDER");
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct DATA_BLOB
@@ -338,7 +338,7 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
             {
                 // Pins the entropy array so its address stays valid for the duration of the native
                 // call.
-                fixed (byte* p = iv)
+                fixed (byte* p = entropy)
                 {
                     IntPtr str_ptr = Marshal.StringToCoTaskMemUni(str);
                     // Uses the UTF-16 byte length without the terminator, matching how
@@ -353,7 +353,7 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
                     DATA_BLOB dataEn = new DATA_BLOB
                     {
                         pbData = new IntPtr(p),
-                        cbData = iv.Length
+                        cbData = entropy.Length
                     };
                     // Decryption fails for data protected by another user or with different
                     // entropy, and the method then returns null.
@@ -395,10 +395,9 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
             dataOut = new DATA_BLOB();
             try
             {
-                fixed (byte* p = iv)
+                fixed (byte* p = entropy)
                 {
                     ptrWork = Marshal.StringToCoTaskMemUni(str);
-                    string work = Marshal.PtrToStringUni(ptrWork);
 
                     DATA_BLOB dataIn = new DATA_BLOB
                     {
@@ -408,7 +407,7 @@ namespace SytaZo.VellaRa.RmFileCreator.Common.Credential
                     DATA_BLOB dataEn = new DATA_BLOB
                     {
                         pbData = new IntPtr(p),
-                        cbData = iv.Length
+                        cbData = entropy.Length
                     };
 
                     if (!CryptProtectData(ref dataIn, targetName, ref dataEn, IntPtr.Zero, IntPtr.Zero, 0, ref dataOut))
