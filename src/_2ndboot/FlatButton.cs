@@ -66,9 +66,7 @@ namespace _2ndboot
         {
             if (!this.m_IsMouseHover)
             {
-                // The non-hover white background uses the white text color, which has the same
-                // value as BKG_COLOR_WHITE.
-                this.m_BkgColor = this.m_IsBlueMode ? this.m_BkgColorBlue : this.m_TextColorWhite;
+                this.m_BkgColor = this.m_IsBlueMode ? this.m_BkgColorBlue : this.m_BkgColorWhite;
             }
             else
             {

@@ -50,7 +50,7 @@ namespace _2ndboot
             this.btnNo = new FlatButton();
             this.SuspendLayout();
 
-            this.lblMessage.ForeColor = Color.FromArgb(42, 132, 234);
+            this.lblMessage.ForeColor = Constant.TEXT_COLOR_BLUE;
             this.lblMessage.Location = new Point(16, 12);
             this.lblMessage.Name = "lblMessage";
             this.lblMessage.Size = new Size(448, 40);
