@@ -9,7 +9,7 @@ namespace _2ndboot.Tests
 {
     public class CommonTests
     {
-        [Theory] // job 11
+        [Theory]
         [InlineData("ja-JP", "はい(&Y)")]
         [InlineData("en-US", "&Yes")]
         [InlineData("fr-FR", "&Yes")]

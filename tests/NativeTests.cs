@@ -45,7 +45,7 @@ namespace _2ndboot.Tests
             return Path.Combine(dir, "files.cab");
         }
 
-        [Theory] // job 10
+        [Theory]
         [InlineData(true)]
         [InlineData(false)]
         public void ExtractFilesWritesEveryFileWithItsDate(bool compress)
@@ -77,7 +77,7 @@ namespace _2ndboot.Tests
             Assert.Empty(Directory.GetFiles(dest));
         }
 
-        [Fact] // job 9
+        [Fact]
         public void OnlyASignedExecutablePassesTheSignatureCheck()
         {
             string dir = NewFolder(), unsigned = Path.Combine(dir, "setup.exe");

@@ -51,7 +51,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 7
+        [Fact]
         public void On407TheStoredCredentialIsAppliedAndWithoutOneOrInputNone()
         {
             FreshStore();
@@ -69,7 +69,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 7, in the update
+        [Fact]
         public void ADownloadRefusedByTheProxyIsRetriedWithTheStoredCredential()
         {
             FreshStore();

@@ -11,7 +11,7 @@ namespace _2ndboot.Tests
     {
         static string LastCheck { get { return Path.Combine(Env.WorkDir, ".lastcheck"); } }
 
-        [Fact] // job 1
+        [Fact]
         public void MainRunsTheViewerWithTheSameArgumentsAndReturnsItsExitCode()
         {
             using (var server = Env.UpdateServer())
@@ -48,7 +48,7 @@ namespace _2ndboot.Tests
             File.WriteAllBytes(destination, bytes);
         }
 
-        [Fact] // job 2
+        [Fact]
         public void RunOrSwapRunHandsOverToANewerCopyAndReplacesAnOlderOne()
         {
             using (var server = Env.UpdateServer())
@@ -78,7 +78,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 3
+        [Fact]
         public void UpdateDownloadsAndInstallsTheViewerAndRecordsTheCheck()
         {
             using (var server = Env.UpdateServer())
@@ -96,7 +96,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 3, while the viewer runs
+        [Fact]
         public void TheSetupWaitsUntilNoViewerRuns()
         {
             using (var server = Env.UpdateServer())
@@ -119,7 +119,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 3, a stalled download
+        [Fact]
         public void AStalledDownloadIsCancelledAndReported()
         {
             using (var server = Env.UpdateServer())
@@ -137,7 +137,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 4
+        [Fact]
         public void RememberedApprovalIsNotAskedAgain()
         {
             using (var server = Env.UpdateServer())
@@ -154,7 +154,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 4, No
+        [Fact]
         public void NoOnTheConfirmationContactsNoServer()
         {
             using (var server = Env.UpdateServer())
@@ -167,7 +167,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 5
+        [Fact]
         public void NoOnTheLicenceDownloadsNothing()
         {
             using (var server = Env.UpdateServer())
@@ -183,7 +183,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 6
+        [Fact]
         public void ProgressWindowFollowsTheUpdateHidesAndClosesWhenFinished()
         {
             using (var server = Env.UpdateServer())
@@ -235,7 +235,7 @@ namespace _2ndboot.Tests
             }
         }
 
-        [Fact] // job 8
+        [Fact]
         public void ErrorsReachTheUserAsLocalizedMessagesWithTheirDetail()
         {
             using (var server = Env.UpdateServer())
